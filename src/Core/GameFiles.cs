@@ -118,9 +118,9 @@ public static class GameFiles
             }
 
             // Rows no file touched still wait; with zero files counted they show Missing,
-            // otherwise Good. Chat is settled separately below.
+            // otherwise Ok. Chat is settled separately below.
             foreach (CheckItem it in rep.Items.Where(i => i.Group != "chat" && i.State == ItemState.Wait))
-                it.State = it.Total == 0 ? ItemState.Missing : ItemState.Good;
+                it.State = it.Total == 0 ? ItemState.Missing : ItemState.Ok;
 
             // The chat program is a built client tree, not a manifest file.
             CheckItem chat = rep.Items.First(i => i.Group == "chat");
@@ -130,7 +130,7 @@ public static class GameFiles
             bool chatOk = !string.IsNullOrEmpty(s.ChatDir)
                           && File.Exists(Path.Combine(s.ChatDir, "main.js"))
                           && File.Exists(GameLauncher.ChatExe(s.ChatDir));
-            chat.State = chatOk ? ItemState.Good : ItemState.Missing;
+            chat.State = chatOk ? ItemState.Ok : ItemState.Missing;
             chat.Good = chatOk ? 1 : 0;
             // Repair never rebuilds the chat tree, so this row is never repairable.
             chat.Repairable = false;
@@ -516,4 +516,10 @@ public static class GameLauncher
         await Task.Delay(800);
         return !IsGameRunning();
     }
+}
+
+public interface IGameRunner
+{
+    Task<GameRun> StartAndWatchAsync();
+    Task<CrashKind> WhyDidItDieAsync(GameRun run);
 }

@@ -77,7 +77,7 @@ public static class GameReadiness
     /// </summary>
     public static int FolderProblems(CheckReport rep)
         => rep == null ? 0
-            : rep.Items.Count(i => i.Group != "chat" && (i.State == ItemState.Missing || i.State == ItemState.Changed));
+            : rep.Items.Count(i => i.Group != "chat" && (i.State == ItemState.Missing || i.State == ItemState.Bad));
 
     /// <summary>
     /// Whether a missing or changed item outside the chat group cannot be repaired here — the
@@ -85,7 +85,7 @@ public static class GameReadiness
     /// </summary>
     public static bool FolderUnrepairable(CheckReport rep)
         => rep != null && rep.Items.Any(i => i.Group != "chat"
-                                             && (i.State == ItemState.Missing || i.State == ItemState.Changed)
+                                             && (i.State == ItemState.Missing || i.State == ItemState.Bad)
                                              && !i.Repairable);
 
     /// <summary>
@@ -133,3 +133,5 @@ public static class GameReadiness
         };
     }
 }
+
+public enum SetupNeed { None, Install, Update }

@@ -48,7 +48,7 @@ namespace ALLELIN.Core
             get
             {
                 return Items.Count(delegate(CheckItem i) {
-                    return i.State == ItemState.Outdated || i.State == ItemState.Missing;
+                    return i.State == ItemState.Bad || i.State == ItemState.Missing;
                 });
             }
         }
@@ -58,7 +58,7 @@ namespace ALLELIN.Core
             get
             {
                 return Items.Any(delegate(CheckItem i) {
-                    return (i.State == ItemState.Outdated || i.State == ItemState.Missing) && !i.Repairable;
+                    return (i.State == ItemState.Bad || i.State == ItemState.Missing) && !i.Repairable;
                 });
             }
         }
@@ -70,4 +70,6 @@ namespace ALLELIN.Core
         /// </summary>
         public bool EnoughSpace { get { return Plan == null || Plan.EnoughSpace; } }
     }
+
+    public enum ItemState { Wait, Ok, Missing, Bad }
 }

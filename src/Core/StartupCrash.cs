@@ -111,3 +111,5 @@ public static class StartupCrash
         return ulong.TryParse(s, NumberStyles.None, CultureInfo.InvariantCulture, out v);
     }
 }
+
+public enum CrashKind { NoReport, KnownStartupCrash, OtherCrash }

@@ -193,7 +193,7 @@ public partial class LauncherView : System.Windows.Controls.UserControl
                 _pct = 18; _step = 0; _setupPhase = SetupPhase.Verify; break;
             case "verified": _verifyResult = "resOk"; break;
             case "account_out": _acctOpen = true; break;
-            case "account_wait": _acctOpen = true; _login = new LoginAttempt { UserCode = "KZ7-M4QX" }; break;
+            case "account_wait": _acctOpen = true; _login = new LoginAttempt { Nonce = "", Verifier = "", AuthorizeUrl = new Uri("about:blank"), UserCode = "KZ7-M4QX", Interval = TimeSpan.FromSeconds(5), ExpiresUtc = DateTime.UtcNow.AddMinutes(10) }; break;
             case "account_in": _acctOpen = true; break;
             case "account_err": _acctOpen = true; _acctErr = "acctErrDenied"; break;
             case "account_ticket": _acctOpen = true; _acctErr = "tkSignIn"; break;
@@ -1132,7 +1132,7 @@ public partial class LauncherView : System.Windows.Controls.UserControl
         // post-setup disk state.
         _play = PlayState.Ready; _pct = 0; _step = 0; _needNote = null;
         RefreshNeed();
-        if (outcome == SetupOutcome.Ok && _need == SetupNeed.None)
+        if (outcome == SetupOutcome.Done && _need == SetupNeed.None)
         {
             // 就地校验收尾：绿色对勾 + 短句（真修补过用 repaired）
             if (_verifyMode) _verifyResult = flow.Repaired ? "repaired" : "resOk";
@@ -1719,11 +1719,11 @@ public partial class LauncherView : System.Windows.Controls.UserControl
     {
         var acct = _acct;
         if (acct == null || _static) return;
-        var kind = await NewAuth().CheckAsync(acct);
+        var kind = await NewAuth().CheckAsync(acct, CancellationToken.None);
         // If the session changed or was signed out while the check ran, the result is discarded.
         if (!ReferenceEquals(_acct, acct)) return;       // 问询期间换过会话/退出了
         if (kind == SessionCheck.Revoked) { Log.Info("account: sign-in no longer valid, signed out"); _acct = null; _store.Clear(); }
-        else if (kind == SessionCheck.Current) { try { _store.Save(acct); } catch (Exception e) { Log.Warn($"account: save refresh {e.GetType().Name}"); } }
+        else if (kind == SessionCheck.Valid) { try { _store.Save(acct); } catch (Exception e) { Log.Warn($"account: save refresh {e.GetType().Name}"); } }
         RenderAccount();
     }
 
@@ -1823,3 +1823,7 @@ public partial class LauncherView : System.Windows.Controls.UserControl
         }
     }
 }
+
+public enum PlayState { Ready, Launching, Installing, Running }
+
+public enum CheckState { Idle, Checking, Problems, Repairing, Ok }

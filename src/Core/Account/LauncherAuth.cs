@@ -324,3 +324,9 @@ public sealed class AuthException : Exception
     public AuthResult Result { get; }
     public AuthException(AuthResult r, string msg) : base(msg) => Result = r;
 }
+
+public enum AuthResult { Ok, Cancelled, Denied, Expired, Failed, Network }
+
+public enum SessionCheck { Unknown, Valid, Revoked }
+
+public enum TicketStatus { Ok, SignedOut, Outdated, Banned, SteamRequired, NotMember, Busy, Network, ServerError, Failed }

@@ -44,3 +44,9 @@ public sealed class HttpFileDownloader : IFileDownloader
         return FileHasher.WriteNew(input, dstNew, f.Size, bytes, ct);
     }
 }
+
+public interface IFileDownloader
+{
+    string? UrlFor(ManifestFile f);
+    string Download(ManifestFile f, string dstNew, Action<long>? bytes, CancellationToken ct);
+}

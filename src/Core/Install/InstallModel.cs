@@ -58,7 +58,7 @@ public sealed class InstallPlan
     /// True only when every file is in place or optionally missing and no quarantine, temp cleanup
     /// or gap fill is pending.
     /// </summary>
-    public bool NothingToDo => Files.All(f => f.Action == FileAction.Active
+    public bool NothingToDo => Files.All(f => f.Action == FileAction.Ok
         || (f.Action == FileAction.Missing && f.Entry.Optional))
         && Quarantine.Count == 0 && StaleTemp.Count == 0 && PackGapFill.Count == 0;
 }
@@ -82,3 +82,5 @@ public sealed class NotOurFolderException : IOException
 {
     public NotOurFolderException(string dir) : base("folder is not empty and was not created by ALLELIN: " + dir) { }
 }
+
+public enum FileAction { Ok, Missing, Copy, Link, Download, Build }

@@ -228,3 +228,5 @@ public static class NativeFs
         return new IOException(path + ": " + new System.ComponentModel.Win32Exception(e).Message, e);
     }
 }
+
+public enum LinkResult { Linked, NotSameVolume, NotSupported, Failed }

@@ -521,7 +521,7 @@ public sealed class OwnFolder
         if (action == FileAction.Link)
         {
             var (ok, error) = Linker(tmp, p.Source!);
-            if (ok == LinkResult.Ok)
+            if (ok == LinkResult.Linked)
             {
                 // The link IS the shared file: identity is already known, no rehash needed.
                 var after = NativeFs.GetIdentity(tmp);
@@ -796,3 +796,5 @@ public sealed class OwnFolder
         return r;
     }
 }
+
+public enum VerifyMode { Fast, Full }

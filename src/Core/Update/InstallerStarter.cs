@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using ALLELIN.Core.Ui;
 using System.Windows;
 
 namespace ALLELIN.Core.Update;
@@ -66,4 +65,15 @@ public sealed class ShellInstallerStarter : IInstallerStarter
 
     /// <summary>ERROR_CANCELLED: the UAC prompt was declined (the expected "no", not a failure).</summary>
     private const int UacDeclined = 1223;
+}
+
+public interface IFailedVersionStore
+{
+    Version? Get();
+    void Clear();
+}
+
+public interface IInstallerStarter
+{
+    bool Start(string path, string arguments);
 }

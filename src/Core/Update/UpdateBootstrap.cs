@@ -153,7 +153,7 @@ public static class UpdateBootstrap
         if (svc == null) return;
         _lastCheckUtc = DateTime.UtcNow;
         // The check runs off the UI thread; the steps after the await run back on the dispatcher.
-        await Task.Run(() => svc.CheckAndDownloadAsync());
+        await Task.Run(() => svc.CheckAndDownloadAsync(CancellationToken.None));
         // Gate state is updated before prompting so Required reflects the new manifest.
         VersionGate.SetManifestRequired(svc.IsRequired, svc.Ready?.MinimumVersion);
         MaybePrompt();

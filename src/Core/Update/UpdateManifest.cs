@@ -252,4 +252,6 @@ public static class UpdateManifest
         return v.GetString();
     }
 }
+
+public enum ManifestStatus { Ok, BadFormat, TooLarge, UnknownKey, BadSignature, WrongProduct, BadVersion, BadUrl, BadHash, BadSize, BadNotes, NotNewer }
 }

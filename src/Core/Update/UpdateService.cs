@@ -170,3 +170,5 @@ public sealed class UpdateService
         }
     }
 }
+
+public enum InstallStart { NotReady, Deferred, FileChanged, Started, Declined }
