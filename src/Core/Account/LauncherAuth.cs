@@ -28,7 +28,7 @@ public sealed class LauncherAuth
         // The client disposes the handler only when it created the handler. A handler passed in
         // still belongs to the caller.
         _http = new HttpClient(h, disposeHandler: handler == null) { Timeout = TimeSpan.FromSeconds(15) };
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd("ALLELIN-Launcher/" + LauncherView.Version);
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd("ALLELIN-Launcher/" + VersionGate.Value);
         VersionGate.Stamp(_http);
         _delay = delay ?? Task.Delay;
         _utcNow = utcNow ?? (() => DateTime.UtcNow);
