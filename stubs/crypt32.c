@@ -6,8 +6,7 @@
  *
  * Like DPAPI for the current user, a blob opens only for the user who made it:
  * AES-256-GCM (OpenSSL libcrypto) under a random per-user key kept in a 0600 file,
- * ~/.allelin-dpapi.key, made on first use (ALLELIN_DPAPI_KEY_FILE names another file,
- * so tests keep away from the real one). The optional entropy is bound in as
+ * ~/.allelin-dpapi.key, made on first use. The optional entropy is bound in as
  * additional authenticated data, so a blob made under another key, with other
  * entropy, or with any byte changed fails: FALSE with errno = ERROR_INVALID_DATA,
  * which Marshal.GetLastWin32Error reads for SetLastError=true on Linux.
@@ -52,8 +51,6 @@ static BOOL fail(int win32) { errno = win32; return 0; }
 
 static int key_path(char *out)
 {
-    const char *file = getenv("ALLELIN_DPAPI_KEY_FILE");
-    if (file && *file) return snprintf(out, PATH_MAX, "%s", file) >= PATH_MAX ? -1 : 0;
     const char *home = getenv("HOME");
     struct passwd *pw;
     if ((!home || !*home) && (pw = getpwuid(geteuid()))) home = pw->pw_dir;

@@ -1,6 +1,8 @@
 using System.Security.Cryptography;
 using ALLELIN.Core.Install;
 
+namespace ALLELIN.Tests;
+
 public class FileEngineTests
 {
     [Fact]
