@@ -41,10 +41,13 @@ public partial class App : Application {
         }
         // Language is applied before the main window is built, so its texts load in that language.
         Loc.Apply(s.Language);
-        var w = new MainWindow(s);
+        // -demo <view> shows one still state of the window in static mode, without update checks.
+        int demo = Array.IndexOf(e.Args, "-demo");
+        var w = new MainWindow(s, demo >= 0);
         MainWindow = w;
+        if (demo >= 0) w.View.Demo(e.Args.ElementAtOrDefault(demo + 1) ?? "home", News.Load());
         // Update checks ask whether the view is busy before acting.
-        UpdateBootstrap.Attach(w, () => w.View.IsBusy);
+        else UpdateBootstrap.Attach(w, () => w.View.IsBusy);
         w.Show();
     }
 }

@@ -8,10 +8,10 @@ namespace ALLELIN.Views
     {
         public LauncherView View { get; }
 
-        public MainWindow(AppSettings settings)
+        public MainWindow(AppSettings settings, bool staticMode = false)
         {
             InitializeComponent();
-            View = new LauncherView(settings, false);
+            View = new LauncherView(settings, staticMode);
             Host.Content = View;
 
             View.RequestClose += Close;
