@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using ALLELIN.Core.Install;
 
 namespace ALLELIN.Tests;
@@ -14,7 +13,7 @@ public class FileEngineTests
             byte[] good = [1, 2, 3, 4], damaged = [1, 2, 3, 5];
             File.WriteAllBytes(Path.Combine(root, "good.bin"), good);
             File.WriteAllBytes(Path.Combine(root, "bad.bin"), damaged);
-            var sha = Convert.ToHexString(SHA256.HashData(good)).ToLowerInvariant();
+            var sha = GameBox.Sha(good);
             var manifest = new GameManifest
             {
                 Files = [new() { Path = "good.bin", Size = 4, Sha256 = sha }, new() { Path = "bad.bin", Size = 4, Sha256 = sha }]

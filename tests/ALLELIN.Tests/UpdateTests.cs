@@ -29,7 +29,7 @@ public sealed class UpdateTests : IDisposable
     UpdateInfo Info() => new()
     {
         Version = new Version(0, 3, 0, 0), Url = new Uri("https://dl.allelin.com" + Setup),
-        Sha256 = Convert.ToHexString(SHA256.HashData(_data)).ToLowerInvariant(), Size = _data.Length
+        Sha256 = GameBox.Sha(_data), Size = _data.Length
     };
 
     UpdateService Service(Starter st, Func<bool>? game = null, IFailedVersionStore? failed = null) =>
