@@ -176,9 +176,9 @@ public static class LanguageSync
         try
         {
             var text = File.ReadAllText(Path.Combine(gameDir, "UserOptions.ini"));
-            // Here \s is allowed to cross lines, unlike in the writer, and the section is not
-            // checked, so it reads the first such key anywhere.
-            var m = Regex.Match(text, @"^\s*TbsChatLanguage\s*=\s*([A-Za-z-]+)", RegexOptions.Multiline);
+            // [ \t], as in the writer, so an empty value never reads the next line. The section is
+            // not checked, so it reads the first such key anywhere.
+            var m = Regex.Match(text, @"^[ \t]*TbsChatLanguage[ \t]*=[ \t]*([A-Za-z-]+)", RegexOptions.Multiline);
             return m.Success ? m.Groups[1].Value : null;
         }
         catch { return null; }
