@@ -390,7 +390,10 @@ public sealed class OwnFolder
                 if (!file.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)) continue;
                 try
                 {
-                    using var zip = new ZipArchive(FileHasher.OpenRead(file), ZipArchiveMode.Read);
+                    // The stream has its own using: a constructor that throws on a damaged zip
+                    // would otherwise leave it open.
+                    using var fs = FileHasher.OpenRead(file);
+                    using var zip = new ZipArchive(fs, ZipArchiveMode.Read);
                     foreach (var e in zip.Entries)
                         if (e.Length > 0 && !e.FullName.Contains('/') && !e.FullName.Contains('\\') && !e.FullName.Contains(ZipSep))
                             Add(e.FullName, file + ZipSep + e.FullName);
