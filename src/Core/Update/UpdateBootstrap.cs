@@ -34,11 +34,12 @@ public static class UpdateBootstrap
         _main = main;
         main.ContentRendered += (_, _) =>
         {
-            // Created on first render only, and ??= keeps a second render from making another
-            // handle.
+            Start(launcherBusy);
+            // Created on first render only, and only when Start found the installed copy with
+            // updating on; ??= keeps a second render from making another handle.
+            if (_svc == null) return;
             try { _healthy ??= new Mutex(false, HealthyMutexName); }
             catch (Exception e) { Log.Warn("update: healthy mutex: " + e.Message); }
-            Start(launcherBusy);
         };
         main.Closed += (_, _) => { _checkTimer?.Stop(); _promptTimer?.Stop(); };
 
