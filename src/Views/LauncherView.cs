@@ -995,7 +995,7 @@ public partial class LauncherView : System.Windows.Controls.UserControl
     // ===== 弹窗 =====
     /// <summary>错误弹窗。</summary>
     public void ShowError(string key) => ShowNotice("errTitle", key, null, null, "warn");
-    public void ShowInfo(string key) => ShowNotice("noticeTitle", key, null, null, "warn");
+    public void ShowInfo(string key) => ShowNotice("noticeTitle", key, null, null, "info");
 
     private void ShowNotice(string titleKey, string key, string? extra, Action? onYes, string icon)
     {
