@@ -1262,7 +1262,8 @@ public partial class LauncherView : System.Windows.Controls.UserControl
     private void ToReady()
     {
         _pctTimer.Stop();
-        // The game handle is dropped as well, so a later force-close cannot act on an old process.
+        // The game handle is released as well, so a later force-close cannot act on an old process.
+        _game?.Dispose();
         _play = PlayState.Ready; _pct = 0; _step = 0; _game = null; _retryNote = null;
         RenderPlay(); RenderFooter();
     }
