@@ -1770,8 +1770,9 @@ public partial class LauncherView : System.Windows.Controls.UserControl
     /// <summary>下载并缓存头像；下载失败的记成空图，之后回退到首字母。</summary>
     private ImageSource? Avatar(string url)
     {
+        // The failed marker was never initialised and has no source; its PixelWidth would throw.
         if (_avatarCache.TryGetValue(url, out var cached))
-            return cached.IsDownloading || cached.PixelWidth > 0 ? cached : null;
+            return cached.UriSource != null && (cached.IsDownloading || cached.PixelWidth > 0) ? cached : null;
         try
         {
             var bmp = new BitmapImage();
