@@ -246,7 +246,8 @@ public sealed class OwnFolder
             if (!NativeFs.TryGetIdentity(zipPath!, out var zipId)) return false;
             try
             {
-                using var zip = new ZipArchive(FileHasher.OpenRead(zipPath!), ZipArchiveMode.Read);
+                using var fs = FileHasher.OpenRead(zipPath!);
+                using var zip = new ZipArchive(fs, ZipArchiveMode.Read);
                 var entry = zip.GetEntry(entryName!);
                 if (entry == null) return false;
                 size = entry.Length;
@@ -283,7 +284,8 @@ public sealed class OwnFolder
     {
         if (!TrySplitZip(source, out var zipPath, out var entryName))
             return FileHasher.CopyNew(source, dstNew, bytes, ct);
-        using var zip = new ZipArchive(FileHasher.OpenRead(zipPath!), ZipArchiveMode.Read);
+        using var fs = FileHasher.OpenRead(zipPath!);
+        using var zip = new ZipArchive(fs, ZipArchiveMode.Read);
         using var s = (zip.GetEntry(entryName!) ?? throw new FileNotFoundException(source)).Open();
         return FileHasher.WriteNew(s, dstNew, size, bytes, ct);
     }
