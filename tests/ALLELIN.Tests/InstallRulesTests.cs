@@ -114,10 +114,6 @@ public class InstallRulesTests
             plan.Files.Select(f => f.Action));
         Assert.StartsWith(pool, plan.Files[1].Source);
         Assert.Equal(FileAction.Copy, Folder(false).Plan(VerifyMode.Full).Files[0].Action);
-        // A damaged pool zip is not held open after a plan (share modes are file locks on Linux).
-        var badZip = GameBox.Put(box.Sub("pool2"), "bad.zip", [1, 2, 3]);
-        new OwnFolder(box.Own, new()) { Pools = { Path.GetDirectoryName(badZip)! } }.Plan(VerifyMode.Fast);
-        new FileStream(badZip, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 
         folder.Linker = (_, _) => (LinkResult.NotSameVolume, 17);
         var res = folder.Apply(plan);

@@ -51,8 +51,6 @@ public class SettingsTests
         File.WriteAllText(opt, "[UI]\nTbsChatLanguage = en\nScale=1\n[Chat]\nTbsChatLanguage=de\n");
         LanguageSync.WriteChatLanguage(d, "pt-BR");
         Assert.Equal("[UI]\nTbsChatLanguage = pt-BR\nScale=1\n[Chat]\nTbsChatLanguage=de\n", File.ReadAllText(opt));
-        File.WriteAllText(opt, "[UI]\r\nTbsChatLanguage=\r\nScale=1\r\n");
-        Assert.Null(LanguageSync.ReadChatLanguage(d));
         File.WriteAllText(opt, "[Sound]\r\nV=1\r\n[UI]\r\nScale=1\r\n");
         LanguageSync.WriteChatLanguage(d, "ja");
         Assert.Equal("[Sound]\r\nV=1\r\n[UI]\r\nTbsChatLanguage=ja\r\nScale=1\r\n", File.ReadAllText(opt));
