@@ -69,16 +69,16 @@ public static class GameFiles
         {
             // Creating the folder may also pick and store a root in the settings when none is set
             // yet.
-            OwnFolder plat = GameSetup.Create(s);
-            plat.Progress = new SyncProgress(p =>
+            OwnFolder folder = GameSetup.Create(s);
+            folder.Progress = new SyncProgress(p =>
             {
                 // Capped at 99 so the bar only reaches 100 with the final report, after the chat
                 // row is settled.
                 if (p.Total > 0)
                     progress?.Report((Math.Min(99, 100.0 * p.Done / p.Total), 0));
             });
-            InstallPlan plan = plat.Plan(full ? VerifyMode.Full : VerifyMode.Fast, ct);
-            rep.Folder = plat;
+            InstallPlan plan = folder.Plan(full ? VerifyMode.Full : VerifyMode.Fast, ct);
+            rep.Folder = folder;
             rep.Plan = plan;
 
             // Every row starts repairable; one missing manifest file below is enough to clear it.
@@ -91,7 +91,7 @@ public static class GameFiles
                 it.Total++;
                 if (f.Action == FileAction.Ok) { it.Good++; continue; }
 
-                bool present = File.Exists(plat.Full(f.Entry.Path));
+                bool present = File.Exists(folder.Full(f.Entry.Path));
                 // Missing is sticky: once any file in the row is absent, later damaged files
                 // cannot downgrade the row to Bad.
                 it.State = !present || it.State == ItemState.Missing ? ItemState.Missing : ItemState.Bad;
@@ -424,9 +424,9 @@ public static class GameLauncher
                 { WorkingDirectory = s.AllelinDir, UseShellExecute = true, Verb = "runas",
                   WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal });
             }
-            catch (System.ComponentModel.Win32Exception nx) when (nx.NativeErrorCode == ErrorCancelled)
+            catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == ErrorCancelled)
             {
-                throw new LaunchException("errUac", nx);   // declined the UAC prompt
+                throw new LaunchException("errUac", ex);   // declined the UAC prompt
             }
             catch (Exception ex)
             {

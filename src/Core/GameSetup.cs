@@ -123,10 +123,10 @@ public static class GameSetup
         CancellationToken ct = default)
     {
         missing = new List<string>();
-        OwnFolder plat = Create(s);
-        if (!OwnFolder.IsOwnFolder(plat.Root)) return PrepareResult.NeedSetup;
+        OwnFolder folder = Create(s);
+        if (!OwnFolder.IsOwnFolder(folder.Root)) return PrepareResult.NeedSetup;
         OwnFolder.PreLaunchResult pre;
-        try { pre = plat.PreLaunch(VerifyMode.Fast, ct); }
+        try { pre = folder.PreLaunch(VerifyMode.Fast, ct); }
         catch (System.IO.IOException ex) { Log.Warn("prepare: " + ex.Message); return PrepareResult.Busy; }
         missing.AddRange(pre.Missing);
         if (pre.Applied != null)

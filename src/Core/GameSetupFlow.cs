@@ -109,10 +109,10 @@ public sealed class GameSetupFlow
             // Checked up front so a running game never even starts the download and verify pass.
             if (_gameRunning()) return SetupOutcome.GameRunning;
             // Phase mapping (GameReadiness.Overall).
-            void Report2(SetupPhase ph, double pct, int done = 0, int total = 0)
+            void ReportPhase(SetupPhase ph, double pct, int done = 0, int total = 0)
                 => progress?.Report(new SetupProgress(ph, GameReadiness.Overall(ph, pct), done, total));
 
-            Report2(SetupPhase.Verify, 0);
+            ReportPhase(SetupPhase.Verify, 0);
             var rep = new CheckReport { Items = GameFiles.EmptyItems() };
             // Published before the check runs, so a caller can watch the report fill in during the
             // pass.
@@ -121,7 +121,7 @@ public sealed class GameSetupFlow
             {
                 // Progress goes through Inline, so reports run on the check's own thread rather
                 // than being posted to a synchronization context.
-                await _check(rep, new Inline<(double, int)>(p => Report2(SetupPhase.Verify, p.Item1)),
+                await _check(rep, new Inline<(double, int)>(p => ReportPhase(SetupPhase.Verify, p.Item1)),
                     ct, full: true);
             }
             catch (OperationCanceledException)
@@ -148,13 +148,13 @@ public sealed class GameSetupFlow
                 var block = GameReadiness.RepairBlock(rep, _gameRunning(), _canUse);
                 if (block != null)
                     return GameReadiness.FromBlockKey(block);
-                Report2(SetupPhase.Install, 0, 0, rep.FixCount);
+                ReportPhase(SetupPhase.Install, 0, 0, rep.FixCount);
                 // Set before the call so a repair that throws part-way still counts as attempted.
                 Repaired = true;
                 try
                 {
                     failed = await _repair(rep,
-                        new Inline<(double, int, int)>(p => Report2(SetupPhase.Install, p.Item1, p.Item2, p.Item3)),
+                        new Inline<(double, int, int)>(p => ReportPhase(SetupPhase.Install, p.Item1, p.Item2, p.Item3)),
                         ct);
                 }
                 catch (OperationCanceledException)
@@ -172,12 +172,12 @@ public sealed class GameSetupFlow
             }
             // A cancel that arrived during the repair stops here, before the re-check begins.
             ct.ThrowIfCancellationRequested();
-            Report2(SetupPhase.Finalize, 0);
+            ReportPhase(SetupPhase.Finalize, 0);
             // A fresh report, not the pass's: the re-check judges what the folder holds now.
             var after = new CheckReport { Items = GameFiles.EmptyItems() };
             try
             {
-                await _check(after, new Inline<(double, int)>(p => Report2(SetupPhase.Finalize, p.Item1)),
+                await _check(after, new Inline<(double, int)>(p => ReportPhase(SetupPhase.Finalize, p.Item1)),
                     ct, full: false);
                 // Only a re-check that finished replaces Report; on failure the pass's report
                 // stays visible.
@@ -189,7 +189,7 @@ public sealed class GameSetupFlow
                 Log.Error("setup re-check", ex);
                 return SetupOutcome.CheckFailed;
             }
-            Report2(SetupPhase.Finalize, 100);
+            ReportPhase(SetupPhase.Finalize, 100);
             // Failures the repair reported win over whatever the re-check found.
             if (failed > 0) return SetupOutcome.Failed;
             // Chat items are left out of both tests (see GameReadiness.FolderProblems).

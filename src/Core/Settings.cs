@@ -151,8 +151,7 @@ namespace ALLELIN.Core
             // From here every loaded field is forced back into a valid range, since the JSON may
             // hold null or out-of-range values.
             if (!Loc.Codes.Contains(loaded.Language)) loaded.Language = "zh-TW";
-            string ph; int pp;
-            if (!TryParseAddress(loaded.ServerAddress, out ph, out pp))
+            if (!TryParseAddress(loaded.ServerAddress, out _, out _))
                 loaded.ServerAddress = "127.0.0.1:1115";
             loaded.ExtraSources = loaded.ExtraSources ?? new List<string>();
             loaded.ExtraPools = loaded.ExtraPools ?? new List<string>();

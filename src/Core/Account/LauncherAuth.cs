@@ -84,11 +84,10 @@ public sealed class LauncherAuth
 
         // The user code is only displayed. A missing code becomes empty, and a longer one is cut
         // to 16 characters.
-        var code8 = Str(j, "userCode") ?? "";
+        var userCode = Str(j, "userCode") ?? "";
         return new LoginAttempt
-
         { Nonce = nonce, Verifier = verifier, AuthorizeUrl = authorize,
-            UserCode = code8.Length > 16 ? code8[..16] : code8,
+            UserCode = userCode.Length > 16 ? userCode[..16] : userCode,
             Interval = TimeSpan.FromSeconds(interval), ExpiresUtc = _utcNow().AddSeconds(expiresIn) };
     }
 
@@ -201,9 +200,9 @@ public sealed class LauncherAuth
             // Blank names are ignored, so the shown name is never wiped. Avatar and id are only
             // overwritten when present.
             if (!string.IsNullOrWhiteSpace(name)) s.Username = Trim(name, 64);
-            var avatar = Str(j, "avatar"); var did = Str(j, "discordId");
+            var avatar = Str(j, "avatar"); var discordId = Str(j, "discordId");
             if (avatar != null) s.Avatar = avatar;
-            if (did != null) s.DiscordId = did;
+            if (discordId != null) s.DiscordId = discordId;
             return SessionCheck.Valid;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
@@ -310,7 +309,7 @@ public sealed class LauncherAuth
     /// the caller's default applies.
     /// </summary>
     private static int? Int(JsonNode? n, string key)
-    { try { return n is JsonObject o && o[key] is JsonValue v && v.TryGetValue<int>(out var i) ? i : (int?)null; } catch { return null; } }
+    { try { return n is JsonObject o && o[key] is JsonValue v && v.TryGetValue<int>(out var i) ? i : null; } catch { return null; } }
 
     /// <summary>
     /// Null becomes an empty string, and longer strings are cut to max characters.

@@ -83,8 +83,8 @@ public static class VersionGate
             if (root.ValueKind == JsonValueKind.Object
                 && root.TryGetProperty("minVersion", out var mn) && mn.ValueKind == JsonValueKind.String)
             {
-                var min2 = ParseVersion(mn.GetString());
-                if (min2 is not null) min = Short(min2);     // parse validates; the UI gets the normalized form
+                var parsed = ParseVersion(mn.GetString());
+                if (parsed is not null) min = Short(parsed);     // parse validates; the UI gets the normalized form
             }
         }
         catch (JsonException) { }                     // still outdated: the service said so
