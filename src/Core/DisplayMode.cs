@@ -63,7 +63,7 @@ namespace ALLELIN.Core
             string current = File.Exists(path) ? File.ReadAllText(path) : "";
             string updated = Rewrite(current, mode);
             if (updated == current) return false;
-            string tmp = path + ".allelin-new";
+            string tmp = path + Install.OwnFolder.NewSuffix;
             File.WriteAllText(tmp, updated, Utf8NoBom);
             File.Move(tmp, path, true);
             return true;

@@ -104,11 +104,11 @@ public static class LanguageSync
         string next;
         // [ \t] and a lookahead for an optional \r, not \s: with RegexOptions.Multiline `$` matches
         // only before \n, and \s would run across the line break.
-        var tw = new Regex(@"^([ \t]*TbsChatLanguage[ \t]*=[ \t]*)[A-Za-z-]*[ \t]*(?=\r?$)",
+        var chatLine = new Regex(@"^([ \t]*TbsChatLanguage[ \t]*=[ \t]*)[A-Za-z-]*[ \t]*(?=\r?$)",
             RegexOptions.Multiline);
         // Only the first matching line is rewritten; a later duplicate stays untouched.
-        if (tw.IsMatch(text))
-            next = tw.Replace(text, m => m.Groups[1].Value + chatKey, 1);
+        if (chatLine.IsMatch(text))
+            next = chatLine.Replace(text, m => m.Groups[1].Value + chatKey, 1);
         else
         {
             // No such line: put it right under [UI], or append a [UI] section when there is none.
@@ -163,7 +163,7 @@ public static class LanguageSync
     /// </summary>
     static void ReplaceText(string path, string text)
     {
-        var tmp = path + ".allelin-new";
+        var tmp = path + Install.OwnFolder.NewSuffix;
         File.WriteAllText(tmp, text, Utf8NoBom);
         // Same-volume move over the original; a failure before it leaves only the .allelin-new file
         // behind.
