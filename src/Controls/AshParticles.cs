@@ -20,18 +20,18 @@ public class AshParticles : FrameworkElement
         IsHitTestVisible = false;
         // Initial particles are spread over the whole 1280×720 area. Later respawns start just
         // above the top.
-        for (int i = 0; i < _p.Length; i++) _p[i] = Make(true);
+        for (int i = 0; i < _particles.Length; i++) _particles[i] = Make(true);
     }
-    private readonly P[] _p = new P[140];
+    private readonly Particle[] _particles = new Particle[140];
     private bool _running;
     private TimeSpan _last = TimeSpan.Zero;
 
-    private P Make(bool init) => new()
+    private Particle Make(bool init) => new()
     {
-        X = gs() * 1280, Y = init ? gs() * 720 : -10, Vx = 0.1 + gs() * 0.25, Vy = 0.18 + gs() * 0.5,
-        R = gs() < 0.12 ? 2 + gs() * 2.2 : 0.5 + gs() * 1.2, T = gs() * 6.3
+        X = NextUnit() * 1280, Y = init ? NextUnit() * 720 : -10, Vx = 0.1 + NextUnit() * 0.25, Vy = 0.18 + NextUnit() * 0.5,
+        R = NextUnit() < 0.12 ? 2 + NextUnit() * 2.2 : 0.5 + NextUnit() * 1.2, T = NextUnit() * 6.3
     };
-    private double gs() => _rnd.NextDouble();
+    private double NextUnit() => _rnd.NextDouble();
 
     public void Start()
     {
@@ -55,9 +55,9 @@ public class AshParticles : FrameworkElement
         // a restart after Stop makes no big jump. The first frame uses 1.
         double dt = _last == TimeSpan.Zero ? 1 : Math.Clamp((t - _last).TotalMilliseconds / 16.67, 0, 4);
         _last = t;
-        for (int i = 0; i < _p.Length; i++)
+        for (int i = 0; i < _particles.Length; i++)
         {
-            ref var p = ref _p[i];
+            ref var p = ref _particles[i];
             p.T += 0.03 * dt;
             p.X += (p.Vx + Math.Sin(p.T) * 0.25) * dt;
             p.Y += p.Vy * dt;
@@ -69,8 +69,8 @@ public class AshParticles : FrameworkElement
 
     protected override void OnRender(DrawingContext dc)
     {
-        foreach (var p in _p)
+        foreach (var p in _particles)
             dc.DrawEllipse(p.R > 2 ? Large : Small, null, new Point(p.X, p.Y), p.R, p.R);
     }
-    private struct P { public double X, Y, Vx, Vy, R, T; }
+    private struct Particle { public double X, Y, Vx, Vy, R, T; }
 }

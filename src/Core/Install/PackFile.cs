@@ -4,7 +4,7 @@ namespace ALLELIN.Core.Install;
 /// The pack format: a binary header, then the file contents.
 ///
 /// Header layout, all big-endian u32s:
-///     u32 compressed     = 0 (a non-zero value points to a further header)
+///     u32 nextHeader     = 0 (a non-zero value points to a further header)
 ///     u32 NumFiles       = N
 ///     N × { u32 nameLength, char[nameLength] FileName, u32 fileOffset, u32 fileLength, u32 fileCrc32 }
 /// offsets are absolute and start right after the header, one file after
@@ -32,7 +32,7 @@ public static class PackFile
         void U32(uint v)
         { Span<byte> w = stackalloc byte[4]; System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(w, v); ms.Write(w); }
 
-        U32(0);                       // compressed = no
+        U32(0);                       // nextHeader = none
         U32((uint)list.Count);        // numFiles
 
         // The first content byte sits right after the header. For one entry named "a.txt" that is
@@ -91,10 +91,10 @@ public static class PackFile
 
             while (visited.Add(recordPos))
             {
-                // Header is compressed(4) + numFiles(4) = 8 bytes.
+                // Header is nextHeader(4) + numFiles(4) = 8 bytes.
                 if (recordPos + 8 > fileLen) return false;
                 fs.Position = recordPos;
-                uint compressed = U32();
+                uint nextHeader = U32();
                 uint numFiles   = U32();
                 // numFiles comes straight from the file, so it is capped before the loop trusts
                 // it.
@@ -108,7 +108,7 @@ public static class PackFile
                     if (nameLen == 0 || nameLen > 4096) return false;
                     // This is 64-bit, so a name length near the limit cannot wrap past the file
                     // length check.
-                    long nameEnd = (long)fs.Position + (long)nameLen + 12; // name + offset + length + crc
+                    long nameEnd = fs.Position + nameLen + 12; // name + offset + length + crc
                     if (nameEnd > fileLen) return false;
 
                     byte[] nameBuf = new byte[nameLen];
@@ -145,8 +145,8 @@ public static class PackFile
 
                 // A zero field ends the chain. Any other value is used as the absolute position of
                 // the next header.
-                if (compressed == 0) return false;
-                recordPos = compressed;
+                if (nextHeader == 0) return false;
+                recordPos = nextHeader;
             }
 
             return false;
@@ -161,7 +161,7 @@ public static class PackFile
         /// The 256-entry lookup table for the reflected CRC-32 polynomial 0xEDB88320. Each entry is
         /// the CRC of a single byte value.
         /// </summary>
-        static readonly uint[] T = Enumerable.Range(0, 256).Select(i =>
+        static readonly uint[] Table = Enumerable.Range(0, 256).Select(i =>
         {
             uint c = (uint)i;
             for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
@@ -173,7 +173,7 @@ public static class PackFile
             // Starting at all ones and inverting at the end is the standard CRC-32 form, so the
             // CRC of an empty array is 0.
             uint c = 0xFFFFFFFFu;
-            foreach (var b in d) c = T[(int)((c ^ b) & 0xFF)] ^ (c >> 8);
+            foreach (var b in d) c = Table[(int)((c ^ b) & 0xFF)] ^ (c >> 8);
             return c ^ 0xFFFFFFFFu;
         }
     }
