@@ -6,7 +6,7 @@ namespace ALLELIN.Core.Install;
 /// What the file system says about one path, taken from a single GetFileInformationByHandle:
 /// VolumeSerial + FileIndex name the underlying file itself, LinkCount counts the directory
 /// entries sharing it. Two paths that both report the same VolumeSerial + FileIndex are one
-/// file, which is how Updater.Hydrate proves "this is
+/// file, which is how OwnFolder.Place proves "this is
 /// the allowed local source" instead of merely trusting that somebody pointed at the right
 /// directory.
 /// </summary>

@@ -6,9 +6,9 @@ namespace ALLELIN.Core.Install;
 
 /// <summary>
 /// The shipped file list (game-manifest.json). Every file should carry a sha256,
-/// except the rare uncpacked assets a forced re-fetch must be able to repair on a file
+/// except the rare unpacked assets a forced re-fetch must be able to repair on a file
 /// whose resident hash already used to match: they ship an EMPTY sha256 and HashPending,
-/// which the verify pass fills locally (Updater.FillPendingHashes) the first time.
+/// which the verify pass fills locally (OwnFolder.ResolvePending) the first time.
 /// Seeds may deliberately carry no sha256 on file - their hash is fixed BY CODE, because
 /// a file that may legitimately differ per machine cannot be a verification model (see
 /// Updater.SeedPath).
@@ -68,7 +68,7 @@ public sealed class GameManifest
             // A seed's sha256 is never read; its bytes are fixed by SeedModels in code.
             if (!f.Seed && !f.HashPending && (f.Sha256 == null || f.Sha256.Length != 64))
                 throw new InvalidDataException("missing sha256: " + f.Path);
-            // NEVER_LINK_PLAYER_INSTALL: such a file ships no sha256 (so a copy too old to
+            // A player-install-only file ships no sha256 (so a copy too old to
             // know the rule fails verification instead of silently downloading the 1.7 GB
             // game) and no url - the player's install is its only source.
             if (f.PlayerInstallOnly && !string.IsNullOrWhiteSpace(f.Url))
@@ -103,7 +103,7 @@ public sealed class GameManifest
             // have yet.
             if (f.Link && f.HashPending)
                 throw new InvalidDataException("a pending-hash file can never be a hard link: " + f.Path);
-            // HashPending entries ship without a hash on purpose; Updater.FillPendingHashes
+            // HashPending entries ship without a hash on purpose; OwnFolder.ResolvePending
             // completes them locally. An absent hash is "" - not null - so the file hashing to
             // all-zeros cannot pass as legitimately unfilled.
             f.Sha256 = string.IsNullOrEmpty(f.Sha256) ? "" : f.Sha256.ToLowerInvariant();

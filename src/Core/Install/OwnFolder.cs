@@ -585,7 +585,7 @@ public sealed class OwnFolder
         if (p.SharedWasChanged) Cache.NoLink.Add(key);
     }
 
-    // ----- Pack loader gaps (R15) ----------------------------------------
+    // ----- Pack loader gaps ----------------------------------------------
     // The loader stops at its declared maximum AND at the first gap before it,
     // so a gap silently disables higher packs. We own the whole folder: plan the
     // missing ids and write tiny filler packs.

@@ -27,7 +27,7 @@ public sealed class UpdateInfo
 
     /// <summary>
     /// The OLDEST launcher allowed to go on running. Below this the launcher blocks
-    /// itself (VersionGate.RequiredUpdate) until it takes the given installer.
+    /// itself (VersionGate.Outdated) until it takes the given installer.
     /// This is the thing that retires old builds: bump allelin_version on the site
     /// and set allelin_version_min to it.
     /// </summary>
