@@ -297,28 +297,28 @@ public partial class LauncherView : System.Windows.Controls.UserControl
     {
         if (_static) return;
         _ash.Start();
-        var ss = new SineEase { EasingMode = EasingMode.EaseInOut };
+        var sine = new SineEase { EasingMode = EasingMode.EaseInOut };
         // 背景缓缓推进
-        Board(KbScale, ScaleTransform.ScaleXProperty, 1, 1.07, 46, reverse: true, ease: ss);
-        Board(KbScale, ScaleTransform.ScaleYProperty, 1, 1.07, 46, reverse: true, ease: ss);
-        Board(KbMove, TranslateTransform.XProperty, 0, -15.4, 46, reverse: true, ease: ss);
-        Board(KbMove, TranslateTransform.YProperty, 0, -5.8, 46, reverse: true, ease: ss);
+        Board(KbScale, ScaleTransform.ScaleXProperty, 1, 1.07, 46, reverse: true, ease: sine);
+        Board(KbScale, ScaleTransform.ScaleYProperty, 1, 1.07, 46, reverse: true, ease: sine);
+        Board(KbMove, TranslateTransform.XProperty, 0, -15.4, 46, reverse: true, ease: sine);
+        Board(KbMove, TranslateTransform.YProperty, 0, -5.8, 46, reverse: true, ease: sine);
         // 月亮呼吸
-        Board(Moon, UIElement.OpacityProperty, 1, 0.55, 6, reverse: true, ease: ss);
-        Board(MoonScale, ScaleTransform.ScaleXProperty, 1, 1.12, 6, reverse: true, ease: ss);
-        Board(MoonScale, ScaleTransform.ScaleYProperty, 1, 1.12, 6, reverse: true, ease: ss);
+        Board(Moon, UIElement.OpacityProperty, 1, 0.55, 6, reverse: true, ease: sine);
+        Board(MoonScale, ScaleTransform.ScaleXProperty, 1, 1.12, 6, reverse: true, ease: sine);
+        Board(MoonScale, ScaleTransform.ScaleYProperty, 1, 1.12, 6, reverse: true, ease: sine);
         // 雾层横向漂移
         Board(Fog1X, TranslateTransform.XProperty, 0, -2048, 90, reverse: false, ease: null);
         Board(Fog2X, TranslateTransform.XProperty, -2048, 0, 60, reverse: false, ease: null);
         // 按钮外层辉光呼吸
-        Board(PlayGlow, UIElement.OpacityProperty, 0.18, 0.40, 2.8, reverse: true, ease: ss);
+        Board(PlayGlow, UIElement.OpacityProperty, 0.18, 0.40, 2.8, reverse: true, ease: sine);
         // 标志扫光，7s 一周期，前 60% 停在画外
         var sweep = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromSeconds(7), RepeatBehavior = RepeatBehavior.Forever };
         // Keyframes at 0 and 60% both hold -1.2, which keeps the highlight off to the left for the
         // first 4.2 s of each 7 s cycle. It then sweeps to +1.2 in the last 2.8 s.
         sweep.KeyFrames.Add(new DiscreteDoubleKeyFrame(-1.2, KeyTime.FromPercent(0)));
         sweep.KeyFrames.Add(new DiscreteDoubleKeyFrame(-1.2, KeyTime.FromPercent(0.6)));
-        sweep.KeyFrames.Add(new EasingDoubleKeyFrame(1.2, KeyTime.FromPercent(1), ss));
+        sweep.KeyFrames.Add(new EasingDoubleKeyFrame(1.2, KeyTime.FromPercent(1), sine));
         SweepX.BeginAnimation(TranslateTransform.XProperty, sweep);
         // 噪点：256px tile 每秒跳 6 个偏移
         var drift = new RectAnimationUsingKeyFrames { Duration = TimeSpan.FromSeconds(1), RepeatBehavior = RepeatBehavior.Forever };
@@ -747,13 +747,13 @@ public partial class LauncherView : System.Windows.Controls.UserControl
     // ===== 文件页 / 设置页 =====
     private void RenderSheet()
     {
-        var a = _page == "files";
-        var b = _page == "settings";
-        Sheet.Visibility = a || b ? Visibility.Visible : Visibility.Collapsed;
-        FilesPanel.Visibility = a ? Visibility.Visible : Visibility.Collapsed;
-        SettingsPanel.Visibility = b ? Visibility.Visible : Visibility.Collapsed;
-        if (a) RenderFiles();
-        if (b) RenderSettings();
+        var files = _page == "files";
+        var settings = _page == "settings";
+        Sheet.Visibility = files || settings ? Visibility.Visible : Visibility.Collapsed;
+        FilesPanel.Visibility = files ? Visibility.Visible : Visibility.Collapsed;
+        SettingsPanel.Visibility = settings ? Visibility.Visible : Visibility.Collapsed;
+        if (files) RenderFiles();
+        if (settings) RenderSettings();
     }
 
     private void RenderFiles()
@@ -786,9 +786,9 @@ public partial class LauncherView : System.Windows.Controls.UserControl
         }
         // Checking is also blocked during a main-button setup run, because both work on the same
         // files.
-        var bzy = _check is CheckState.Checking or CheckState.Repairing || _play == PlayState.Installing;
+        var busy = _check is CheckState.Checking or CheckState.Repairing || _play == PlayState.Installing;
         CheckBtn.Style = (Style)Resources[_check is CheckState.Problems or CheckState.Repairing ? "BtnSec" : "BtnPri"];
-        CheckBtn.IsEnabled = !bzy;
+        CheckBtn.IsEnabled = !busy;
         CheckBtn.Tag = _check == CheckState.Checking ? "busy" : null;
         CheckIcon.Kind = _check == CheckState.Checking ? "loader" : "shield";
         CheckIcon.Spin = _check == CheckState.Checking;
@@ -917,9 +917,9 @@ public partial class LauncherView : System.Windows.Controls.UserControl
             // whatever the current UI language is.
             name.FontFamily = FontKit.Get(code, "Sans", 400); // 每行按自己的语言出字
             g.Children.Add(name);
-            var code2 = new SpacedText { Text = code.ToUpperInvariant(), FontSize = 10, Spacing = .16, Foreground = (Brush)FindResource("Dim2"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
-            Grid.SetColumn(code2, 1);
-            g.Children.Add(code2);
+            var codeText = new SpacedText { Text = code.ToUpperInvariant(), FontSize = 10, Spacing = .16, Foreground = (Brush)FindResource("Dim2"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
+            Grid.SetColumn(codeText, 1);
+            g.Children.Add(codeText);
             var b = new Button { Style = (Style)FindResource("Bare"), Tag = code, Content = g, Padding = new Thickness(16, 9, 0, 9), BorderBrush = new SolidColorBrush(Color.FromArgb(18, 255, 255, 255)), BorderThickness = new Thickness(0, 0, 0, 1), Foreground = (Brush)FindResource("Muted"), Template = LangTemplate() };
             b.Click += LangBtn_Click;
             b.MouseEnter += (s, _) => ((Button)s!).Foreground = Brushes.White;
@@ -1571,11 +1571,11 @@ public partial class LauncherView : System.Windows.Controls.UserControl
         var mx = p.X / 1280.0 * 2 - 1;
         var my = p.Y / 720.0 * 2 - 1;
         var d = TimeSpan.FromSeconds(.9);
-        var ea = new CubicEase { EasingMode = EasingMode.EaseOut };
-        ArtPar.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(mx * -12, d) { EasingFunction = ea });
-        ArtPar.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(my * -8, d) { EasingFunction = ea });
+        var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
+        ArtPar.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(mx * -12, d) { EasingFunction = ease });
+        ArtPar.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(my * -8, d) { EasingFunction = ease });
         // The fog moves further than the art (30 px against 12), which makes it look closer.
-        Fog1Par.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(mx * -30, d) { EasingFunction = ea });
+        Fog1Par.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(mx * -30, d) { EasingFunction = ease });
     }
 
     private void Root_MouseLeave(object sender, MouseEventArgs e)
